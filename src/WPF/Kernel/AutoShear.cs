@@ -135,6 +135,13 @@ namespace Sollemex.Basics
 
             #endregion
 
+            protected override void Validate2(VRenderer renderer, VDevice device, bool manualBlocked)
+            {
+                if (InvalidGroups == 0) return;
+                world = shear(device, autoShear.amount);
+                InvalidateWorld();
+            }
+
             Matrix shear(VDevice device, float amount)
             {
                 if (amount == 1)
