@@ -34,9 +34,8 @@ namespace Ventuz.Kernel
 		internal readonly List<AbsNodeBase> Children = new List<AbsNodeBase>();
 		internal bool connected;
 
-		protected AbsNodeBase(VComponent component) { Component = component; }
+		protected AbsNodeBase(VComponent component) { }
 
-		public VComponent Component { get; private set; }
 		public AbsNodeBase Parent { get; internal set; }
 		public BGroup InvalidGroups { get; internal set; }
 		public int BlockFlags { get; set; }

@@ -33,7 +33,7 @@ namespace Ventuz.Kernel
 		Connected = 524288,
 	}
 
-	public enum VPopup { None, Once, Modal }
+	public enum VPopup { Once, Modal }
 
 	[AttributeUsage(AttributeTargets.Class)]
 	public class MetaDataAttribute : Attribute { }

@@ -11,7 +11,7 @@ namespace Ventuz.Kernel.Engine
 		public int X, Y, Width, Height;
 	}
 
-	public enum GammaEnum { Linear, SRGB }
+	public enum GammaEnum { Linear }
 
 	/// <summary>Geometry as handed to the renderer: its vertices and triangle indices.</summary>
 	public class GeometryHandle
@@ -33,7 +33,6 @@ namespace Ventuz.Kernel.Gfx
 	public enum RenderSetupManipulator
 	{
 		None = 0,
-		View = 64,
 		Projection = 128,
 	}
 
@@ -64,9 +63,7 @@ namespace Ventuz.Kernel.Gfx
 
 	public class GfxState
 	{
-		public Matrix Ms2Ws;
-
-		public void SetMs2Ws(ref Matrix world) { Ms2Ws = world; }
+		public void SetMs2Ws(ref Matrix world) { }
 	}
 
 	public class RenderStates
@@ -82,11 +79,9 @@ namespace Ventuz.Kernel.Gfx
 
 	public class VTexture : IDisposable
 	{
-		public VTexture(IntPtr texture, bool ownsTexture, Engine.GammaEnum gamma) { Pointer = texture; }
+		public VTexture(IntPtr texture, bool ownsTexture, Engine.GammaEnum gamma) { }
 
-		public IntPtr Pointer { get; private set; }
-
-		public void Dispose() { Pointer = IntPtr.Zero; }
+		public void Dispose() { }
 	}
 
 	public class VResMesh
