@@ -93,9 +93,9 @@ namespace Sollemex.Tests
 			Write(path, new { shell = new { patchLod = new { patches = new[] { Patch(0, null, "q") } } }, model = Model(new[] { Quad("q", z, false, "mat-" + texture) }, texture) });
 		}
 
-		S3mbLoader Scene(int tileNodes, string path)
+		S3mbLoader Scene(int tileNodes, string path, string settings = "")
 		{
-			File.WriteAllText("config.ini", "s3mb.path=" + path + "\n");
+			File.WriteAllText("config.ini", "s3mb.path=" + path + "\n" + settings);
 			Thread.Sleep(300); // lets the settings watcher see the new file before the loader follows it
 			var loader = camera.Add(new S3mbLoader(site, "S3mbLoader"));
 			loaders.Add(loader);
@@ -210,7 +210,7 @@ namespace Sollemex.Tests
 
 			SimpleTile("set/A/A.s3mb", "t");
 			var faulty = Write("set/B/B.s3mb", "not a tile");
-			var loader = Scene(2, TileSet("set", "B/B.s3mb", "A/A.s3mb"));
+			var loader = Scene(2, TileSet("set", "B/B.s3mb", "A/A.s3mb"), "s3mb.threadCount=auto\n");
 			Assert.Contains(faulty.Replace('\\', '/'), Util.Console(() => FramesUntil(() => Shown(loader).Any())));
 			Assert.Equal("t", Texture(Shown(loader).Single()));
 		}
@@ -229,6 +229,16 @@ namespace Sollemex.Tests
 			SimpleTile("two/A/A.s3mb", "three");
 			VHost.Invoke(loader, "Reset");
 			FramesUntil(() => Shown(loader).Any(n => Texture(n) == "three"));
+		}
+
+		[Fact]
+		public void DisposingTheNodeStopsItsLoader()
+		{
+			SimpleTile("set/A/A.s3mb", "t");
+			var loader = Scene(1, TileSet("set", "A/A.s3mb"));
+			FramesUntil(() => Shown(loader).Any());
+			((VComponent)loader).Dispose();
+			Assert.Null(Util.Field(loader, "tileControler"));
 		}
 
 		[Fact]

@@ -97,6 +97,7 @@ namespace Sollemex.Map {
             _ScpPath.SetValue(
                 ConfigManager.GetConfig("s3mb.path" , pathChanged) ?? ""
             );
+            Disposing += (sender, e) => Dispose();
         }
 
         public void Dispose(){
@@ -125,6 +126,7 @@ namespace Sollemex.Map {
             _ScpPath.SetValue(
                 ConfigManager.GetConfig("s3mb.path" , pathChanged) ?? ""
             );
+            Disposing += (sender, e) => Dispose();
         }
 
         protected override BGroup ValidateComponent2(VRenderer renderer, VDevice device, BGroup groups){
@@ -904,7 +906,7 @@ namespace Sollemex.Map {
                 if(th == null){
                     th = System.Environment.ProcessorCount.ToString();
                 }
-                int.TryParse(th, out threadCount);
+                if(!int.TryParse(th, out threadCount)) threadCount = System.Environment.ProcessorCount;
                 if(threadCount > 16) threadCount = 16;
                 Log.Info(this.owner, "S3MB Get " + tileNodes.Count + " Tile Node");
                 nodeControler = new TileNodeControler(tileNodes);
@@ -1170,7 +1172,7 @@ namespace Sollemex.Map {
                     Log.Info(owner, "S3MB load tile thread catched... " + e.StackTrace);
                 }
                 Log.Info(owner, "S3MB load tile thread exit... " + id);
-                loadingThreadCount --;
+                Interlocked.Decrement(ref loadingThreadCount);
             }
         
         
