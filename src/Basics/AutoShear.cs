@@ -55,7 +55,7 @@ namespace Sollemex.Basics
             MetaDataHelper.Init();
 
             base.Deserialize(deserializer, context);
-            int Version = deserializer.ReadVersion(1);
+            deserializer.ReadVersion(1);
 
             _Amount = (VSingle)(deserializer.ReadObject());
         }

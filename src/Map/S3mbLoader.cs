@@ -38,7 +38,7 @@ namespace Sollemex.Map {
         [System.ComponentModel.DefaultValue("")]
         public String ScpPath{
             get {return _ScpPath.Value;}
-            set { var _ = _ScpPath.SetValue(value); }
+            set { _ScpPath.SetValue(value); }
         }
 
         [VCategory("Event")]
@@ -53,7 +53,7 @@ namespace Sollemex.Map {
         [Sort(1 , 0)]
         public SlimDX.Matrix World {
             get { return _World.Value;}
-            set { var _ = _World.SetValue(value);}
+            set { _World.SetValue(value);}
         }
 
         protected VMatrix _View;
@@ -62,7 +62,7 @@ namespace Sollemex.Map {
         [Sort(2 , 0)]
         public SlimDX.Matrix View {
             get { return _View.Value; }
-            set { var _ = _View.SetValue(value); }
+            set { _View.SetValue(value); }
         }
 
         protected VMatrix _Projection;
@@ -71,19 +71,17 @@ namespace Sollemex.Map {
         [Sort(3 , 0)]
         public SlimDX.Matrix Projection {
             get { return _Projection.Value; }
-            set { var _ = _Projection.SetValue(value); }
+            set { _Projection.SetValue(value); }
         }
 
         protected override BGroup InputGroups {
             get {
-                return 
-                (BGroup)129 
-                ;
+                return BGroup.Geometry | BGroup.Prepare;
             }
         }
 
         
-        bool wc,vc,pc;
+        bool worldChanged,viewChanged,projectionChanged;
         bool _inited = false;
         TileControler tileControler;
 
@@ -100,7 +98,7 @@ namespace Sollemex.Map {
             Disposing += (sender, e) => Dispose();
         }
 
-        public void Dispose(){
+        public new void Dispose(){
             ConfigManager.RemoveHandle("s3mb.path" , pathChanged);
             tileControler?.Dispose();
             tileControler = null;
@@ -110,9 +108,9 @@ namespace Sollemex.Map {
         protected override void Serialize(ISerializer serializer, StreamingContext context){
             base.Serialize(serializer, context);
             serializer.WriteVersion(1);
-            serializer.Write((object)_World);
-            serializer.Write((object)_View);
-            serializer.Write((object)_Projection);
+            serializer.Write(_World);
+            serializer.Write(_View);
+            serializer.Write(_Projection);
         }
 
         protected override void Deserialize(IDeserializer deserializer, StreamingContext context){
@@ -130,20 +128,20 @@ namespace Sollemex.Map {
         }
 
         protected override BGroup ValidateComponent2(VRenderer renderer, VDevice device, BGroup groups){
-            if((groups & (BGroup)128) != 0 && !__inactive){
-                groups |= (BGroup)32768;
+            if((groups & BGroup.Prepare) != 0 && !__inactive){
+                groups |= BGroup.OutputData;
                 if(absNodes != null && absNodes.Count > 0){
                     var world = SlimDX.Matrix.Identity;
                     var view = SlimDX.Matrix.Identity;
                     var projection = SlimDX.Matrix.Identity;
                     AbsNodeBase abs = absNodes.Nodes[0];
                     if(abs.IsConnected() && abs.BlockFlags == 0){
-                        if(wc) world = ((IAbsWorld)abs).WorldMatrix;
-                        if(vc) view = ((IAbsView)abs).ViewMatrix;
-                        if(pc) projection = ((IAbsProjection)abs).GetProjectionMatrix(device, (RenderSetupManipulator)128, null);
-                        if(wc && _World.SetValue(world)) groups |= (BGroup)32768;
-                        if(vc && _View.SetValue(view)) groups |= (BGroup)32768;
-                        if(pc && _Projection.SetValue(projection)) groups |= (BGroup)32768;
+                        if(worldChanged) world = ((IAbsWorld)abs).WorldMatrix;
+                        if(viewChanged) view = ((IAbsView)abs).ViewMatrix;
+                        if(projectionChanged) projection = ((IAbsProjection)abs).GetProjectionMatrix(device, RenderSetupManipulator.Projection, null);
+                        if(worldChanged && _World.SetValue(world)) groups |= BGroup.OutputData;
+                        if(viewChanged && _View.SetValue(view)) groups |= BGroup.OutputData;
+                        if(projectionChanged && _Projection.SetValue(projection)) groups |= BGroup.OutputData;
                         if(!_inited){
                             _inited = true;
                             if(tileControler == null){
@@ -152,7 +150,7 @@ namespace Sollemex.Map {
                         }
                         tileControler?.UpdateWVP(_World.Value * _View.Value, _Projection.Value);
                     }
-                    wc = vc = pc = false;
+                    worldChanged = viewChanged = projectionChanged = false;
                 }
             }
             return groups;
@@ -314,9 +312,9 @@ namespace Sollemex.Map {
                 if(startVertexIndex == 0){
                     if(indexData.enIndexType == S3M.ModelEntities.VertexIndexType.VIT_16BIT){
                         for(var i = 0 ; i < indexData.indexCount ; i += 3 ){
-                            geoData.AddIndex((uint)indexData.indexData16[i]);
-                            geoData.AddIndex((uint)indexData.indexData16[i + 2]);
-                            geoData.AddIndex((uint)indexData.indexData16[i + 1]);
+                            geoData.AddIndex(indexData.indexData16[i]);
+                            geoData.AddIndex(indexData.indexData16[i + 2]);
+                            geoData.AddIndex(indexData.indexData16[i + 1]);
                         }
                     } else {
                         for(var i = 0 ; i < indexData.indexCount ; i += 3 ){
@@ -472,9 +470,9 @@ namespace Sollemex.Map {
                     var indexData = skeleton.indexPacks[0];
                     if(startVertexIndex == 0){
                         for(var i = 0 ; i < indexData.indexCount ; i += 3 ){
-                            geoData.AddIndex((uint)indexData.indexData16[i]);
-                            geoData.AddIndex((uint)indexData.indexData16[i + 2]);
-                            geoData.AddIndex((uint)indexData.indexData16[i + 1]);
+                            geoData.AddIndex(indexData.indexData16[i]);
+                            geoData.AddIndex(indexData.indexData16[i + 2]);
+                            geoData.AddIndex(indexData.indexData16[i + 1]);
                         }
                     }
                     else {
@@ -808,8 +806,7 @@ namespace Sollemex.Map {
                 }
 
                 var lastSep = fullPath.LastIndexOf("/") + 1;
-                var tileData = new TileData(fullPath.Substring(0, lastSep), fullPath.Substring(lastSep), null, owner);
-                return tileData;
+                return new TileData(fullPath.Substring(0, lastSep), fullPath.Substring(lastSep), null, owner);
                 
             }
 
@@ -913,7 +910,7 @@ namespace Sollemex.Map {
                 rootPath = rootPath.Replace('\\' , '/').TrimEnd('/');
                 var di = new System.IO.DirectoryInfo(rootPath);
                 var scpFile = rootPath + "/Config.scp";
-                if(!System.IO.File.Exists(rootPath + "/Config.scp")){
+                if(!System.IO.File.Exists(scpFile)){
                     var scpFiles = di.GetFiles().ToList().FindAll(x => x.Extension.ToLower() == ".scp");
                     if(scpFiles.Count == 0){
                         scpFile = null;
@@ -928,12 +925,8 @@ namespace Sollemex.Map {
                 }
                 RootPath = rootPath;
                 ScpInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<ScpInfo>(System.IO.File.ReadAllText(scpFile));
-                var posList = new List<float>();
                 foreach(var i in ScpInfo.tiles){
                     i.boundingBox.ToLeftHand();
-                    posList.Add(i.boundingBox.Center.X);
-                    posList.Add(i.boundingBox.Center.Y);
-                    posList.Add(i.boundingBox.Center.Z);
                 }
                 Log.Info(this.owner , "S3MB Read '.scp' file sucess. Get " + ScpInfo.tiles.Count +" tiles. path = " + RootPath);
 
@@ -967,7 +960,6 @@ namespace Sollemex.Map {
 
             public bool GetTilePatchByFrustum(TileData tile, List<TilePatch> patches, List<TilePatch> subLevelPatches, ref int nodeCount){
                 if (tile == null)  return true;
-                var Frustum = this.Frustum;
                 if(tile.state == TileData.State.Ready){
                     tile.time = DateTime.Now.Ticks;
                     foreach(var patch in tile.patches){
@@ -1019,11 +1011,6 @@ namespace Sollemex.Map {
 
             public List<TilePatch> GetTilePatchByFrustum()
             {
-                var ScpInfo = this.ScpInfo;
-                var roots = this.RootTiles;
-                var Frustum = this.Frustum;
-                var rootPath = RootPath;
-
                 List<TilePatch> tiles = new List<TilePatch>();
                 List<TilePatch> subLevelPatches = new List<TilePatch>();
                 var nodeCount = nodeControler.GetCount();
@@ -1032,8 +1019,8 @@ namespace Sollemex.Map {
                 foreach(var root in ScpInfo.tiles){
                     var eyeDis = Frustum.EyeDistanceSquared(root.boundingBox.Center);
                     if(eyeDis < 500 && Frustum.IsBoxInFrustum(root.boundingBox.Vectors)){
-                        if(!roots.ContainsKey(root.url)){
-                            TileData rootTile = TileData.FromScpTile(rootPath, root,this.owner);
+                        if(!RootTiles.ContainsKey(root.url)){
+                            TileData rootTile = TileData.FromScpTile(RootPath, root,this.owner);
                             if(rootTile != null){
                                 rootTile.url = root.url;
                                 allTiles[rootTile.Key] = rootTile;
@@ -1042,9 +1029,9 @@ namespace Sollemex.Map {
                                     loadingTiles.Sort((x,y) => x.lodNum == y.lodNum ? x.time.CompareTo(y.time) : x.lodNum.CompareTo(y.lodNum));
                                 } 
                             }
-                            roots[root.url] = rootTile;
+                            RootTiles[root.url] = rootTile;
                         }
-                        var tile = roots[root.url];
+                        var tile = RootTiles[root.url];
                         if(tile != null && tile.state == TileData.State.Ready){
                             tile.distanceSquared = eyeDis;
                             visbleRootTiles.Add(tile);
@@ -1199,19 +1186,19 @@ namespace Sollemex.Map {
             protected override void Validate2(VRenderer renderer, VDevice device, bool manualBlocked) {
                 if (manualBlocked) return;
 
-                if ((InvalidGroups & (BGroup)524290) != 0)
+                if ((InvalidGroups & (BGroup)(AbsGroup.Connected | AbsGroup.World)) != 0)
                 {
                     this.InvalidateWorld();
-                    s3mbLoader.wc = true;
+                    s3mbLoader.worldChanged = true;
                 }
-                if ((InvalidGroups & (BGroup)524296) != 0)
+                if ((InvalidGroups & (BGroup)(AbsGroup.Connected | AbsGroup.Projection)) != 0)
                 {
                     this.InvalidateProjection();
-                    s3mbLoader.pc = true;
+                    s3mbLoader.projectionChanged = true;
                 }
-                if ((InvalidGroups & (BGroup)524292) != 0){
+                if ((InvalidGroups & (BGroup)(AbsGroup.Connected | AbsGroup.View)) != 0){
                     this.InvalidateView();
-                    s3mbLoader.vc = true;
+                    s3mbLoader.viewChanged = true;
                 }
             }
         }

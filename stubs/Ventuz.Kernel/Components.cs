@@ -8,7 +8,7 @@ using Ventuz.Kernel.IO;
 
 namespace Ventuz.Kernel
 {
-	/// <summary>Update groups. 128 = Prepare and 32768 = OutputData are cast by number in the nodes.</summary>
+	/// <summary>Update groups.</summary>
 	[Flags]
 	public enum BGroup
 	{
