@@ -900,9 +900,6 @@ namespace Sollemex.Map {
             public TileControler( String rootPath, List<VComponent> tileNodes, S3mbLoader owner){
                 this.owner = owner;
                 var th = ConfigManager.GetConfig("s3mb.threadCount" , null);
-                if(th == null){
-                    th = System.Environment.ProcessorCount.ToString();
-                }
                 if(!int.TryParse(th, out threadCount)) threadCount = System.Environment.ProcessorCount;
                 if(threadCount > 16) threadCount = 16;
                 Log.Info(this.owner, "S3MB Get " + tileNodes.Count + " Tile Node");
