@@ -126,6 +126,15 @@ namespace Sollemex.Tests
 		}
 
 		[Fact]
+		public void StreamsARootTileAFewHundredUnitsAway()
+		{
+			SimpleTile("set/A/A.s3mb", "t");
+			camera.View = Util.ViewFrom(0, 0, -300);
+			var loader = Scene(1, TileSet("set", "A/A.s3mb"));
+			FramesUntil(() => Shown(loader).Any(n => Texture(n) == "t"));
+		}
+
+		[Fact]
 		public void MeshesSwapYAndZAndFlipTheWindingAndTakeTheirPassMaterialsTexture()
 		{
 			var device = Utilities.VentuzDeviceHandle.GetDevice();

@@ -1015,7 +1015,7 @@ namespace Sollemex.Map {
                 var visbleRootTiles = new List<TileData>();
                 foreach(var root in ScpInfo.tiles){
                     var eyeDis = Frustum.EyeDistanceSquared(root.boundingBox.Center);
-                    if(eyeDis < 500 && Frustum.IsBoxInFrustum(root.boundingBox.Vectors)){
+                    if(eyeDis < 500 * 500 && Frustum.IsBoxInFrustum(root.boundingBox.Vectors)){
                         if(!RootTiles.ContainsKey(root.url)){
                             TileData rootTile = TileData.FromScpTile(RootPath, root,this.owner);
                             if(rootTile != null){
@@ -1061,9 +1061,11 @@ namespace Sollemex.Map {
 
             public void UpdateWVP(SlimDX.Matrix wv , SlimDX.Matrix p){
                 nodeControler.tick();
+                lock(this){
                 this.wv = wv;
                 this.p = p;
                 wvpUpdated = true;
+                }
             }
 
             void updateFrustumThread(){
@@ -1078,9 +1080,11 @@ namespace Sollemex.Map {
                         continue;
                     }
 
+                    lock(this){
                     this.wvpUpdated = false;
                     
                     Frustum.Update(wv,p);
+                    }
                     var tiles = GetTilePatchByFrustum();
                     var lastDisplayPatches = this.DisplayingPatches;
                     this.DisplayingPatches = new Dictionary<string, TilePatch>();
